@@ -3,4 +3,4 @@ namespace QuranHover;
 /// <summary>
 /// Declaration order is the fallback order when registering the saved shortcut fails.
 /// </summary>
-internal enum Shortcut { AltShift, ControlShift }
+internal enum Shortcut { AltShiftQ, ControlShiftQ }

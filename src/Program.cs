@@ -1,0 +1,19 @@
+namespace QuranHover;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        // A second launch asks the running instance to open its lookup instead of starting again.
+        using var showRequest = new EventWaitHandle(false, EventResetMode.AutoReset, "QuranHover.ShowLookup", out var created);
+        if (!created)
+        {
+            showRequest.Set();
+            return;
+        }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new TrayApp(showRequest));
+    }
+}
