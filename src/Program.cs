@@ -14,6 +14,8 @@ internal static class Program
         }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.Run(new TrayApp(showRequest));
+        // Disposing takes the icon out of the tray when the program quits.
+        using var app = new TrayApp(showRequest);
+        Application.Run(app);
     }
 }

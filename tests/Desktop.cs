@@ -88,11 +88,5 @@ internal sealed class Desktop : IDisposable
         return window;
     }
 
-    public void Dispose()
-    {
-        // Mono cannot destroy a window that belongs to no control, so Hotkey's teardown throws
-        // there once it has released the shortcut, before TrayApp disposes its popup.
-        try { App.Dispose(); }
-        catch (InvalidCastException) { Popup.Dispose(); }
-    }
+    public void Dispose() => App.Dispose();
 }
