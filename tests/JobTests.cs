@@ -6,10 +6,12 @@ public sealed class JobTests
 {
     private const string RunKey = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run";
 
+    // Each test starts from the first shortcut, whatever an earlier one saved.
+    public JobTests() => Settings.Shortcut = Shortcut.AltShiftQ;
+
     [Fact]
     public void FirstStartRegistersTheShortcutAndOpensTheLookup()
     {
-        Settings.Shortcut = Shortcut.AltShiftQ;
         using var desktop = new Desktop(firstLaunch: true);
         Desktop.Pump(() => desktop.Popup.Visible);
         Assert.Equal("QuranHover (Alt+Shift+Q)", desktop.Tray.Text);
@@ -104,7 +106,6 @@ public sealed class JobTests
     [Fact]
     public void TrayMenuSwitchesShortcutsTogglesTheLoginItemShowsAboutAndQuits()
     {
-        Settings.Shortcut = Shortcut.AltShiftQ;
         using var first = new Desktop();
         using var second = new Desktop();
         // The shortcut that the first holds is refused, and the next in order is taken instead.
