@@ -21,7 +21,6 @@ internal sealed class PopupForm : Form
 
     public PopupForm()
     {
-        using (var graphics = CreateGraphics()) DpiScale = graphics.DpiX / 96f;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = false;
@@ -29,6 +28,7 @@ internal sealed class PopupForm : Form
         KeyPreview = true;
         BackColor = SystemColors.Window;
         Text = "QuranHover";
+        using (var graphics = CreateGraphics()) DpiScale = graphics.DpiX / 96f;
         var width = (int)(340 * DpiScale);
         layout.Padding = new Padding((int)(10 * DpiScale));
 
