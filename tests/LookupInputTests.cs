@@ -10,6 +10,7 @@ public sealed class LookupInputTests
     [InlineData("البقرة ٢:٢٥٥", "Quran 2:255 https://quran.com/2/255")]
     [InlineData("Sahih al-Bukhari 1", "Bukhari 1 https://sunnah.com/bukhari:1")]
     [InlineData("Abu Dawood 4", "Abu Dawud 4 https://sunnah.com/abudawud:4")]
+    [InlineData("Jami at-Tirmidhi 5", "Tirmidhi 5 https://sunnah.com/tirmidhi:5")]
     [InlineData("Sunan an-Nasa'i 6", "Nasai 6 https://sunnah.com/nasai:6")]
     [InlineData("Ibn Maja 7", "Ibn Majah 7 https://sunnah.com/ibnmajah:7")]
     [InlineData("see 2:255-257 and Muslim 8, again 2:255-257, Quran 2:300",
