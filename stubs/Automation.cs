@@ -1,6 +1,6 @@
 // Stand-in for the UI Automation members that UiaSelection calls: the focused element's selection
 // is the X11 PRIMARY selection, what the user last selected in any X application.
-using System.Diagnostics;
+using Stubs;
 using System.Windows.Automation.Text;
 
 namespace System.Windows.Automation
@@ -34,15 +34,7 @@ namespace System.Windows.Automation
     {
         public static readonly AutomationPattern Pattern = new();
 
-        public TextPatternRange[] GetSelection()
-        {
-            using var xclip = Process.Start(new ProcessStartInfo("xclip", "-o -selection primary") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            xclip.ErrorDataReceived += (_, _) => { };
-            xclip.BeginErrorReadLine();
-            var text = xclip.StandardOutput.ReadToEnd();
-            xclip.WaitForExit();
-            return [new TextPatternRange(text)];
-        }
+        public TextPatternRange[] GetSelection() => [new TextPatternRange(Tool.Output("xclip", "-o -selection primary"))];
     }
 }
 

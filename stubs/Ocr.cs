@@ -1,7 +1,7 @@
 // Stand-in for the Windows OCR members that OcrText calls (Windows.Media.Ocr and the WinRT types
 // around it), handing the recognition to tesseract.
-using System.Diagnostics;
 using System.Globalization;
+using Stubs;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Foundation;
 using Windows.Globalization;
@@ -86,7 +86,7 @@ namespace Windows.Media.Ocr
         // Tesseract reads screen-sized text poorly, so the image is enlarged by this factor.
         private const int Scale = 3;
         private static readonly Lazy<IReadOnlyList<Language>> Languages = new(() =>
-            Tesseract("--list-langs", CancellationToken.None).Split('\n').Skip(1).Select(Tag).OfType<string>().Select(tag => new Language(tag)).ToList());
+            Tool.Output("tesseract", "--list-langs").Split('\n').Skip(1).Select(Tag).OfType<string>().Select(tag => new Language(tag)).ToList());
 
         private OcrEngine(Language language) => RecognizerLanguage = language;
 
@@ -105,7 +105,7 @@ namespace Windows.Media.Ocr
                 File.WriteAllBytes(path, Ppm(bitmap));
                 var code = new CultureInfo(RecognizerLanguage.LanguageTag).ThreeLetterISOLanguageName;
                 // TSV rows of level 5 are words; block, paragraph and line numbers group them into lines.
-                var words = Tesseract($"{path} stdout -l {code} tsv", token).Split('\n').Select(row => row.Split('\t'))
+                var words = Tool.Output("tesseract", $"{path} stdout -l {code} tsv", token).Split('\n').Select(row => row.Split('\t'))
                     .Where(cells => cells.Length == 12 && cells[0] == "5" && cells[11].Trim().Length > 0);
                 var lines = words.GroupBy(cells => (cells[2], cells[3], cells[4]), cells => new OcrWord(cells[11].Trim(), new Rect(
                     double.Parse(cells[6]) / Scale, double.Parse(cells[7]) / Scale, double.Parse(cells[8]) / Scale, double.Parse(cells[9]) / Scale)));
@@ -130,18 +130,6 @@ namespace Windows.Media.Ocr
                     (image[to], image[to + 1], image[to + 2]) = (bitmap.Bgra[from + 2], bitmap.Bgra[from + 1], bitmap.Bgra[from]);
                 }
             return image;
-        }
-
-        private static string Tesseract(string arguments, CancellationToken token)
-        {
-            using var process = Process.Start(new ProcessStartInfo("tesseract", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            using var kill = token.Register(process.Kill);
-            process.ErrorDataReceived += (_, _) => { };
-            process.BeginErrorReadLine();
-            var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            token.ThrowIfCancellationRequested();
-            return output;
         }
     }
 }
