@@ -17,6 +17,7 @@ internal static class AppIcon
     public static Bitmap Bitmap(int pixels)
     {
         using var icon = Icon(new Size(pixels, pixels));
-        return new Bitmap(icon.ToBitmap(), pixels, pixels);
+        using var bitmap = icon.ToBitmap();
+        return new Bitmap(bitmap, pixels, pixels);
     }
 }
