@@ -55,7 +55,7 @@ internal sealed class TrayApp : ApplicationContext
 
         // Wait for show requests on a thread-pool wait thread instead of blocking the UI thread.
         showRequests = ThreadPool.RegisterWaitForSingleObject(
-            showRequest, (_, _) => ui.Post(_ => OpenLookup(), null), null, -1, false);
+            showRequest, (_, _) => ui.Post(_ => OpenLookup(), null), null, Timeout.Infinite, false);
 
         // First launch, or no usable shortcut, opens the lookup once so the user sees the app or
         // the problem.
