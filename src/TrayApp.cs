@@ -67,13 +67,13 @@ internal sealed class TrayApp : ApplicationContext
             {
                 OpenLookup();
                 if (hotkey.Current != null)
-                    tray.ShowBalloonTip(8000, "QuranHover is running", $"Select a reference in any app and press {ShortcutInfo.Title((Shortcut)hotkey.Current)}. QuranHover lives in the notification area by the clock.", ToolTipIcon.None);
+                    tray.ShowBalloonTip(8000, "QuranHover is running", $"Select a reference in any app and press {hotkey.Current.Value.Title()}. QuranHover lives in the notification area by the clock.", ToolTipIcon.None);
             }, null);
         }
     }
 
     private string TrayText() => hotkey.Current is { } shortcut
-        ? $"QuranHover ({ShortcutInfo.Title(shortcut)})"
+        ? $"QuranHover ({shortcut.Title()})"
         : "QuranHover";
 
     private void BuildMenu()
@@ -88,7 +88,7 @@ internal sealed class TrayApp : ApplicationContext
         var shortcut = new ToolStripMenuItem("Global shortcut");
         foreach (Shortcut choice in Enum.GetValues(typeof(Shortcut)))
         {
-            var item = new ToolStripMenuItem(ShortcutInfo.Title(choice), null, (_, _) => SetShortcut(choice))
+            var item = new ToolStripMenuItem(choice.Title(), null, (_, _) => SetShortcut(choice))
             {
                 Checked = hotkey.Current == choice
             };
@@ -128,7 +128,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             Begin(Cursor.Position);
             popup.ShowMessage(anchor, "Shortcut unavailable",
-                $"Another app may be using {ShortcutInfo.Title(choice)}. Choose a different shortcut from the QuranHover icon's menu.");
+                $"Another app may be using {choice.Title()}. Choose a different shortcut from the QuranHover icon's menu.");
         }
     }
 
