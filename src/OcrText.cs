@@ -57,12 +57,12 @@ internal static class OcrText
         {
             // The user's profile language comes first. English and Arabic are added only when no
             // engine already has that tag prefix.
-            Add(OcrEngine.TryCreateFromUserProfileLanguages(), ref engines, ref tags);
+            Add(OcrEngine.TryCreateFromUserProfileLanguages(), engines, tags);
             foreach (var prefix in new[] { "en", "ar" })
             {
                 if (engines.Any(engine => engine.RecognizerLanguage.LanguageTag.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))) continue;
                 Language? language = OcrEngine.AvailableRecognizerLanguages.FirstOrDefault(candidate => candidate.LanguageTag.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
-                if (language != null) Add(OcrEngine.TryCreateFromLanguage(new Language(language.LanguageTag)), ref engines, ref tags);
+                if (language != null) Add(OcrEngine.TryCreateFromLanguage(new Language(language.LanguageTag)), engines, tags);
             }
         }
         catch (Exception) { }
@@ -88,7 +88,7 @@ internal static class OcrText
         finally { image.UnlockBits(data); }
     }
 
-    private static void Add(OcrEngine? engine, ref List<OcrEngine> engines, ref HashSet<string> tags)
+    private static void Add(OcrEngine? engine, List<OcrEngine> engines, HashSet<string> tags)
     {
         // A second engine for an already present language tag is dropped.
         if (engine != null && tags.Add(engine.RecognizerLanguage.LanguageTag)) engines.Add(engine);
